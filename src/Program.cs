@@ -41,7 +41,9 @@ namespace FensaNex
                 
                 try
                 {
-                    Type wmpType = Type.GetTypeFromProgID("WMPlayer.OCX.7") ?? Type.GetTypeFromProgID("WMPlayer.OCX");
+                    // The stand-in assembly WMPlayer, where it lies beside the exe or on MONO_PATH,
+                    // takes the player's place on machines without its COM object.
+                    Type wmpType = Type.GetType("WMPlayer.OCX, WMPlayer") ?? Type.GetTypeFromProgID("WMPlayer.OCX.7") ?? Type.GetTypeFromProgID("WMPlayer.OCX");
                     if (wmpType != null)
                     {
                         player = Activator.CreateInstance(wmpType);
