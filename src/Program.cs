@@ -119,7 +119,6 @@ namespace FensaNex
                         // is always read. After that, only a change in modification time triggers
                         // a re-read.
                         if (m == lastWrite) return;
-                        lastWrite = m;
 
                         // enabled defaults to true and playing to false on every read, so a file
                         // without a "playing" line stops playback. Volume and url keep their
@@ -130,6 +129,9 @@ namespace FensaNex
                         string urlVal = currentUrl;
 
                         string[] lines = File.ReadAllLines(cmdPath);
+                        // Recorded only after a good read, so a file still held by its writer is
+                        // read again on the next tick.
+                        lastWrite = m;
                         for (int i = 0; i < lines.Length; i++)
                         {
                             string l = lines[i];
