@@ -147,7 +147,7 @@ namespace FensaNex
                             else if (k == "url") urlVal = v;
                         }
 
-                        bool should = enabled && (playing != false) && !String.IsNullOrEmpty(urlVal);
+                        bool should = enabled && playing && !String.IsNullOrEmpty(urlVal);
 
                         if (vol != currentVol)
                         {
