@@ -134,13 +134,12 @@ namespace FensaNex
                         lastWrite = m;
                         for (int i = 0; i < lines.Length; i++)
                         {
-                            string l = lines[i];
-                            string lt = l.Trim();
-                            int eq = lt.IndexOf('=');
+                            string line = lines[i].Trim();
+                            int eq = line.IndexOf('=');
                             // Lines without '=' or with nothing before it are skipped.
                             if (eq <= 0) continue;
-                            string k = lt.Substring(0, eq).Trim().ToLowerInvariant();
-                            string v = lt.Substring(eq + 1).Trim();
+                            string k = line.Substring(0, eq).Trim().ToLowerInvariant();
+                            string v = line.Substring(eq + 1).Trim();
                             if (k == "enabled") enabled = (v == "1" || v == "true");
                             else if (k == "playing") playing = (v == "1" || v == "true");
                             else if (k == "volume") { int n; if (int.TryParse(v, out n)) vol = Math.Max(0, Math.Min(100, n)); }
